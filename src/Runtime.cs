@@ -36,6 +36,39 @@ namespace GymMaps
                 new ActionDescriptor { ButtonText = id, Handler = action }));
         }
 
+        public static void Boot(MelonMod mod)
+        {
+            DefaultMaps.AddMissing(MapDirectory);
+            MapCommands.Boot();
+            menu = UI.RegisterMelon(mod);
+            EmptyCategory category = new EmptyCategory("GymMaps", "Gym Maps", menu);
+            menu.AddModelCategory(category);
+            dropdown = new DynamicDropdownDescriptor();
+            selection = new MenuEntry(category, "Map", "Map", "Map file in UserData/GymMaps.", "", dropdown);
+            category.AddEntry(selection);
+            AddButton(category, "Load", "Load the selected map", LoadSelected);
+            AddButton(category, "Unload", "Unload the custom map", Unload);
+            AddButton(category, "Refresh", "Refresh the map list", Refresh);
+            AddButton(category, "Raise kill floor", "Raise the kill floor", MapTools.RaiseKillFloor);
+            AddButton(category, "Export sound templates", "Export sound templates", GameSounds.ExportCatalog);
+            AddButton(category, "Inspect", "Log the runtime state", () => Inspect());
+            AddButton(category, "Run tests", "Load every map and log the results", RunTests);
+            // Settings start off (and at 1 unit) and reach the features only through the user's edits.
+            category.AddEntry(
+                new MenuEntry(category, "TriggerCommands", "Trigger commands", "Run map commands from trigger zones.", false,
+                    new UserEditNotifier { OnUserEdit = value => MapCommands.SetEnabled((bool)value) }),
+                new MenuEntry(category, "SafetyPlatform", "Safety platform", "Place a platform under a player left without ground after a load.", false,
+                    new UserEditNotifier { OnUserEdit = value => LoadFeatures.SetEnabled((bool)value) }),
+                new MenuEntry(category, "RaiseAmount", "Raise amount", "Units the kill floor rises per press.", 1f,
+                    new UserEditNotifier { OnUserEdit = value => MapTools.SetRaiseAmount(System.Convert.ToSingle(value)) }));
+            statusEntry = new MenuEntry(category, "Status", "Status", string.Empty, Status, null);
+            category.AddEntry(statusEntry);
+            MelonEvents.OnUpdate.Subscribe(Tick);
+            started = true;
+            Refresh();
+            Log("Started. Maps folder: " + MapDirectory);
+        }
+
         internal static bool GameplayAllowed => started && SceneManager.GetActiveScene().name == "Gym";
 
         static bool InGym() => SceneManager.GetActiveScene().name == "Gym";
