@@ -77,7 +77,7 @@ public sealed class Host
                 Walk(new Vector3(to[0], to[1], to[2]), args.Length > 3 ? int.Parse(args[3], CultureInfo.InvariantCulture) : 30);
                 break;
             case "touch":
-                var pressed = Find(string.Join(' ', args)).GetComponentInChildren<InteractionButton>(true);
+                var pressed = GameObject.Find(string.Join(' ', args))?.GetComponentInChildren<InteractionButton>(true);
                 if (!pressed) throw new InvalidOperationException("No button on " + string.Join(' ', args));
                 pressed.Press();
                 break;
@@ -85,21 +85,19 @@ public sealed class Host
             case "scene": SceneManager.LoadScene(args[0]); break;
             case "where": Console.WriteLine("Body at " + Gym.Body.position); break;
             case "find":
-                var found = Find(string.Join(' ', args));
-                Console.WriteLine($"{found.name}: position {found.transform.position}, scale {found.transform.lossyScale}, active {found.activeInHierarchy}");
+                // Every object of that name, active ones first (a pool keeps inactive copies).
+                var found = Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == string.Join(' ', args)).OrderBy(g => !g.activeInHierarchy).ToList();
+                if (found.Count == 0) throw new InvalidOperationException("No object named " + string.Join(' ', args));
+                foreach (var item in found)
+                    Console.WriteLine($"{item.name}: position {item.transform.position}, scale {item.transform.lossyScale}, active {item.activeInHierarchy}");
                 break;
             default: throw new InvalidOperationException("Unknown command: " + command);
         }
     }
 
     private DataEntryModelBase Entry(string id) =>
-        Menu.Categories.SelectMany(category => ((CategoryModelBase)category).Entries).FirstOrDefault(entry => entry.Identifier == id)
+        Menu.Categories.SelectMany(category => category.Entries).FirstOrDefault(entry => entry.Identifier == id)
         ?? throw new InvalidOperationException("No menu entry " + id);
-
-    // Active objects first, then inactive ones.
-    private static GameObject Find(string name) =>
-        GameObject.Find(name) ?? Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name)
-        ?? throw new InvalidOperationException("No object named " + name);
 
     // One step a frame; a walk stops when something else moves the body, as a reset does.
     private static void Walk(Vector3 target, int frames)
@@ -121,7 +119,7 @@ public sealed class Host
             Console.WriteLine($"[{category.DisplayName}]");
             foreach (var entry in category.Entries)
             {
-                if (entry.UiExtension is IButtonDescriptor button) { Console.WriteLine($"  press {entry.Identifier} - {entry.DisplayName}"); continue; }
+                if (entry.UiExtension is IButtonDescriptor) { Console.WriteLine($"  press {entry.Identifier} - {entry.DisplayName}"); continue; }
                 Console.WriteLine($"  set {entry.Identifier} = {entry.ModelBoxedValue} - {entry.DisplayName}");
                 if (entry.UiExtension is DynamicDropdownDescriptor dropdown)
                     foreach (var item in dropdown.GetDropdownItems()) Console.WriteLine($"      {item.DisplayName}: {item.Value}");
