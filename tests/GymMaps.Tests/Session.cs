@@ -48,21 +48,39 @@ public sealed class Session : IDisposable
         return output.ToString()[start..];
     }
 
-    /// <summary>Writes a map; each shape is "NAME X|Y|Z SX|SY|SZ [RX|RY|RZ]", and the name may hold spaces.</summary>
+    /// <summary>Writes a map; each shape is "NAME X|Y|Z SX|SY|SZ [RX|RY|RZ [R|G|B]]", and the name may hold spaces.</summary>
     public void Map(string file, params string[] shapes)
     {
         var lines = shapes.Select(shape => shape.Split(' ')).SelectMany(parts =>
         {
             int numbers = parts.Reverse().TakeWhile(p => p.Contains('|')).Count();
             string[] values = parts[^numbers..];
-            return new[] { string.Join(' ', parts[..^numbers]), "0.5|0.5|0.5", values[0], numbers > 2 ? values[2] : "0|0|0", values[1] };
+            return new[] { string.Join(' ', parts[..^numbers]), numbers > 3 ? values[3] : "0.5|0.5|0.5", values[0], numbers > 2 ? values[2] : "0|0|0", values[1] };
         });
         File.WriteAllLines(Path.Combine(MapFolder, file), lines.Prepend(shapes.Length.ToString()));
     }
 
-    public void Dispose()
+    /// <summary>Writes a map, switches trigger commands on, refreshes the list and loads the map from the menu.</summary>
+    public Session Load(string map, params string[] shapes)
+    {
+        Map(map, shapes);
+        Run("set TriggerCommands true", "press Refresh", "set Map " + map, "press Load");
+        return this;
+    }
+
+    /// <summary>The end of the example's input: the mod is shut down.</summary>
+    public void Stop()
     {
         Host?.Stop();
+        Host = null;
+    }
+
+    public string[] Dropdown() => Host.Menu.Categories.SelectMany(c => c.Entries).Select(e => e.UiExtension)
+        .OfType<DynamicDropdownDescriptor>().Single().GetDropdownItems().Select(item => (string)item.Value).ToArray();
+
+    public void Dispose()
+    {
+        Stop();
         Console.SetOut(console);
         Directory.Delete(Folder, true);
     }
