@@ -1,5 +1,6 @@
 using System;
 using Il2CppRUMBLE;
+using Il2CppRUMBLE.Managers;
 using Il2CppRUMBLE.MoveSystem;
 using Il2CppRUMBLE.Utilities;
 using UnityEngine;
@@ -60,6 +61,7 @@ public class MapCommandJobTests
         AddLava();
         session.Run("walk 5 0.2 -5");
         Assert.Equal(new Vector3(0f, 1f, 8f), Gym.Body.position);
+        Assert.Equal(Gym.SpawnPosition, PlayerManager.instance.activeSpawnPointHandler.points[0].Position);
         session.Run("press Unload", "walk -5 0.2 -5");
         Assert.Equal(Gym.SpawnPosition, Gym.Body.position);
     }
@@ -116,7 +118,9 @@ public class MapCommandJobTests
         string log = session.Run("set SafetyPlatform true", "walk 0 30 0", "set Map towers.txt", "press Load");
         Assert.Contains("[SafetyPlatform] Created once beneath player after map load.", log);
         Assert.Equal(29.95f, GameObject.Find("GymMaps.SafetyPlatform").GetComponent<Collider>().bounds.max.y, 3);
-        log = session.Run("walk 0 0 -10", "press Load");
+        session.Run("set SafetyPlatform false");
+        Assert.Null(GameObject.Find("GymMaps.SafetyPlatform"));
+        log = session.Run("set SafetyPlatform true", "walk 0 0 -10", "press Load");
         Assert.Contains("[SafetyPlatform] Supporting ground found; no platform needed.", log);
         Assert.Null(GameObject.Find("GymMaps.SafetyPlatform"));
     }
