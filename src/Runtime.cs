@@ -53,7 +53,7 @@ namespace GymMaps
             AddButton(category, "Export sound templates", "Export sound templates", GameSounds.ExportCatalog);
             AddButton(category, "Inspect", "Log the runtime state", () => Inspect());
             AddButton(category, "Run tests", "Load every map and log the results", RunTests);
-            // Settings start off (and at 1 unit) and reach the features only through the user's edits.
+            // The shown defaults are the features' own: commands and platform off, a raise of 1 unit.
             category.AddEntry(
                 new MenuEntry(category, "TriggerCommands", "Trigger commands", "Run map commands from trigger zones.", false,
                     new UserEditNotifier { OnUserEdit = value => MapCommands.SetEnabled((bool)value) }),
