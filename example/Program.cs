@@ -2,7 +2,9 @@
 using System;
 using System.IO;
 using GymMaps.Example;
+using UnityEngine;
 
+Engine.RealTime = true;
 var host = new Host(args.Length > 0 ? Path.GetFullPath(args[0]) : Directory.GetCurrentDirectory());
 string line;
 while ((line = Console.ReadLine()) != null)

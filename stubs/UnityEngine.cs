@@ -4,8 +4,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine.SceneManagement;
 
@@ -548,6 +550,8 @@ namespace UnityEngine
     public static class Engine
     {
         public static float FrameSeconds = 1f / 60f;
+        // A host that plays in real time (the example) gives each frame one frame's time of wall time, as the game does.
+        public static bool RealTime;
         public static event Action FixedStep;
         internal static readonly List<(Object target, double due)> Destroying = new();
         private static readonly List<Coroutine> running = new();
@@ -555,6 +559,7 @@ namespace UnityEngine
 
         public static void Frame()
         {
+            long due = Stopwatch.GetTimestamp() + (long)(FrameSeconds * Stopwatch.Frequency);
             frame++;
             Time.Now += FrameSeconds;
             FixedStep?.Invoke();
@@ -566,6 +571,7 @@ namespace UnityEngine
                 Destroying.Remove(item);
                 if (item.target) item.target.DestroyNow();
             }
+            while (RealTime && Stopwatch.GetTimestamp() < due) Thread.Sleep(1);
         }
 
         public static void Frames(int count)
