@@ -54,11 +54,12 @@ public sealed class Host
 
     private void Execute(string command, string[] args)
     {
+        string name = string.Join(' ', args);
         switch (command)
         {
             case "menu": PrintMenu(); break;
             case "press":
-                if (Entry(string.Join(' ', args)).UiExtension is not IButtonDescriptor button) throw new InvalidOperationException("Not a button: " + string.Join(' ', args));
+                if (Entry(name).UiExtension is not IButtonDescriptor button) throw new InvalidOperationException("Not a button: " + name);
                 button.Handler();
                 break;
             case "set":
@@ -77,8 +78,8 @@ public sealed class Host
                 Walk(new Vector3(to[0], to[1], to[2]), args.Length > 3 ? int.Parse(args[3], CultureInfo.InvariantCulture) : 30);
                 break;
             case "touch":
-                var pressed = GameObject.Find(string.Join(' ', args))?.GetComponentInChildren<InteractionButton>(true);
-                if (!pressed) throw new InvalidOperationException("No button on " + string.Join(' ', args));
+                var pressed = GameObject.Find(name)?.GetComponentInChildren<InteractionButton>(true);
+                if (!pressed) throw new InvalidOperationException("No button on " + name);
                 pressed.Press();
                 break;
             case "wait": Engine.Frames(int.Parse(args[0], CultureInfo.InvariantCulture)); break;
@@ -86,8 +87,8 @@ public sealed class Host
             case "where": Console.WriteLine("Body at " + Gym.Body.position); break;
             case "find":
                 // Every object of that name, active ones first (a pool keeps inactive copies).
-                var found = Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == string.Join(' ', args)).OrderBy(g => !g.activeInHierarchy).ToList();
-                if (found.Count == 0) throw new InvalidOperationException("No object named " + string.Join(' ', args));
+                var found = Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name).OrderBy(g => !g.activeInHierarchy).ToList();
+                if (found.Count == 0) throw new InvalidOperationException("No object named " + name);
                 foreach (var item in found)
                     Console.WriteLine($"{item.name}: position {item.transform.position}, scale {item.transform.lossyScale}, active {item.activeInHierarchy}");
                 break;

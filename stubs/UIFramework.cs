@@ -26,9 +26,8 @@ namespace UIFramework.Models
     public abstract class ModModelBase
     {
         public readonly List<CategoryModelBase> Categories = new();
-        /// <summary>How often the mod asked the menu to redraw.</summary>
-        public int UpdatesRequested { get; private set; }
-        public void RequestUpdateUI() => UpdatesRequested++;
+        // The host's menu reads the models each time it shows them, so there is nothing to redraw.
+        public void RequestUpdateUI() { }
     }
 
     public sealed class MelonModel : ModModelBase
