@@ -51,7 +51,10 @@ internal static class TriggerTracking
             foreach (var tracked in snapshot)
             {
                 if (Runtime.IsBusy || !ReferenceEquals(snapshot, current)) break;
-                if (!tracked.Object || !tracked.Object.activeInHierarchy || !tracked.Entered(position, now)) continue;
+                // A hidden shape drops its last sample, so the path walked while it was hidden
+                // does not count as crossing it once it is shown again.
+                if (!tracked.Object || !tracked.Object.activeInHierarchy) { tracked.HasPrevious = false; continue; }
+                if (!tracked.Entered(position, now)) continue;
                 foreach (var command in tracked.Tags.OnEnter)
                 {
                     // A command can destroy its own object or start a load, so later commands of

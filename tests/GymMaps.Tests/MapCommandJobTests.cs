@@ -33,6 +33,14 @@ public class MapCommandJobTests
         session.Run("walk 0 0 6");
         Assert.Matches(@"^Finish: \d+\.\d{3}s$", Runtime.Status);
 
+        // A zone hidden while the player walks through it does not fire when it is shown again.
+        var note = GameObject.Find("CubeNote(OnEnter=status Halfway there)(Trigger)");
+        note.SetActive(false);
+        session.Run("walk 0 0 -3");
+        note.SetActive(true);
+        session.Run("wait 2");
+        Assert.Matches(@"^Finish: \d+\.\d{3}s$", Runtime.Status);
+
         session.Run("set TriggerCommands false");
         Assert.DoesNotContain("Timer", session.Run("walk 0 0 -10", "walk 0 0 6"));
     }
