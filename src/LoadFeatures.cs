@@ -123,7 +123,7 @@ internal static class LoadFeatures
             || groundHit.normal.y < 0.5f
             || groundHit.collider.GetComponentInParent<Il2CppRUMBLE.Utilities.KillPlayerOnCollision>()
             || groundHit.collider.GetComponentInParent<Il2Cpp.KillStructureOnImpact>()
-            || groundHit.collider.GetComponentInParent<Il2CppRUMBLE.MoveSystem.Structure>())
+            || groundHit.collider.GetComponentInParent<Structure>())
         { MelonLogger.Msg("[MapLoad] " + marker.name + ": skipped; no summonable ground directly below."); return; }
 
         var pool = Il2CppRUMBLE.Utilities.Singleton<PoolManager>.instance;
@@ -138,34 +138,34 @@ internal static class LoadFeatures
         // The object is fetched at the hit point, and OnFetchFromPool's prefix runs Forget on it
         // before it is registered below.
         var pooled = pool.GetPooledObject(prefab.ResourceName, groundHit.point, marker.transform.rotation);
-        var cube = pooled ? pooled.TryCast<Structure>() : null;
-        if (!cube)
+        var structure = pooled ? pooled.TryCast<Structure>() : null;
+        if (!structure)
         {
             if (pooled) pooled.ReturnToPool();
             throw new InvalidOperationException("Pool did not return a gameplay Structure.");
         }
         // It is registered before setup so the catch block can take back a half-made structure.
-        structures[cube.GetInstanceID()] = cube;
+        structures[structure.GetInstanceID()] = structure;
         try
         {
-            cube.transform.SetPositionAndRotation(groundHit.point, marker.transform.rotation);
+            structure.transform.SetPositionAndRotation(groundHit.point, marker.transform.rotation);
             Physics.SyncTransforms();
-            if (!cube.rigidBody) cube.rigidBody = cube.GetComponentInChildren<Rigidbody>(true);
-            if (!cube.collider) cube.collider = Enumerable.FirstOrDefault(cube.GetComponentsInChildren<Collider>(true), c => c && !c.isTrigger && c.attachedRigidbody == cube.rigidBody);
-            if (!cube.collider) throw new InvalidOperationException("Structure collider unavailable.");
+            if (!structure.rigidBody) structure.rigidBody = structure.GetComponentInChildren<Rigidbody>(true);
+            if (!structure.collider) structure.collider = structure.GetComponentsInChildren<Collider>(true).FirstOrDefault(c => c && !c.isTrigger && c.attachedRigidbody == structure.rigidBody);
+            if (!structure.collider) throw new InvalidOperationException("Structure collider unavailable.");
             // Lifts by the gap between the ground and the collider's lowest point plus 2 cm. For
             // example, ground 1.0 with collider bottom 0.5 moves it up 0.52, so it rests just
             // above the surface and not half inside it.
-            var target = cube.transform.position; target.y += groundHit.point.y - cube.collider.bounds.min.y + 0.02f;
-            cube.transform.SetPositionAndRotation(target, marker.transform.rotation);
-            if (cube.rigidBody)
+            var target = structure.transform.position; target.y += groundHit.point.y - structure.collider.bounds.min.y + 0.02f;
+            structure.transform.SetPositionAndRotation(target, marker.transform.rotation);
+            if (structure.rigidBody)
             {
                 // The rigidbody pose is also set, and its motion is cleared, so the physics step
                 // does not pull it back to the fetch pose or launch it.
-                cube.rigidBody.position = target; cube.rigidBody.rotation = marker.transform.rotation;
-                cube.rigidBody.velocity = Vector3.zero; cube.rigidBody.angularVelocity = Vector3.zero;
+                structure.rigidBody.position = target; structure.rigidBody.rotation = marker.transform.rotation;
+                structure.rigidBody.velocity = Vector3.zero; structure.rigidBody.angularVelocity = Vector3.zero;
             }
-            cube.CurrentPhysicsState = Structure.PhysicsState.Idle;
+            structure.CurrentPhysicsState = Structure.PhysicsState.Idle;
             Physics.SyncTransforms();
             MelonLogger.Msg("[MapLoad] Summoned " + prefab.ResourceName + " for " + marker.name);
         }
@@ -173,8 +173,8 @@ internal static class LoadFeatures
         {
             // On failure it is untracked and returned to the pool before rethrowing, so nothing
             // leaks.
-            structures.Remove(cube.GetInstanceID());
-            cube.ReturnToPool();
+            structures.Remove(structure.GetInstanceID());
+            structure.ReturnToPool();
             throw;
         }
     }
@@ -184,7 +184,7 @@ internal static class LoadFeatures
     /// Called whenever the pool fetches a structure again, so Clear never returns one that another
     /// owner now holds.
     /// </summary>
-    internal static void Forget(Structure cube) { if (cube) structures.Remove(cube.GetInstanceID()); }
+    internal static void Forget(Structure structure) { if (structure) structures.Remove(structure.GetInstanceID()); }
 
     private static void ClearPlatform()
     {
@@ -203,11 +203,11 @@ internal static class LoadFeatures
         // during the loop.
         var tracked = new List<Structure>(structures.Values);
         structures.Clear();
-        foreach (var cube in tracked)
+        foreach (var structure in tracked)
         {
             // Structures already in the pool are skipped. One failure is logged and does not stop
             // the rest from being returned.
-            try { if (cube && !cube.IsInPool) cube.ReturnToPool(); }
+            try { if (structure && !structure.IsInPool) structure.ReturnToPool(); }
             catch (Exception exception) { MelonLogger.Warning("[MapLoad] Structure cleanup: " + exception.Message); }
         }
     }
@@ -217,7 +217,7 @@ internal static class LoadFeatures
 }
 
 [HarmonyPatch(typeof(Structure), nameof(Structure.OnFetchFromPool))]
-internal static class CubeLeasePatch
+internal static class StructureFetchPatch
 {
     private static void Prefix(Structure __instance) => LoadFeatures.Forget(__instance);
 }
