@@ -109,7 +109,7 @@ internal static class RespawnRoutinePatch
                 // never changed; null slots stay null.
                 var replacement = new Il2CppReferenceArray<SpawnPoint>(original.Length);
                 for (int i = 0; i < original.Length; i++)
-                    replacement[i] = original[i] != null ? RespawnPoint.Redirect(original[i])! : (SpawnPoint?)null!;
+                    replacement[i] = original[i] != null ? RespawnPoint.Redirect(original[i]) : null;
                 __state.Handler = handler;
                 __state.OriginalPoints = original;
                 handler!.points = replacement;
