@@ -25,7 +25,7 @@ internal static class AssetButtons
     /// Shared by map and Gym buttons: only one teleport or load coroutine runs at a time, and it is
     /// reset in each coroutine's finally.
     /// </summary>
-    private static bool returning;
+    private static bool teleporting;
 
     internal static void SpawnGym(GameObject marker)
         => Spawn(marker, "TeleportGym", RequestGym);
@@ -95,9 +95,9 @@ internal static class AssetButtons
     private static void RequestMap(GameObject source, string mapName)
     {
         // A source that is destroyed or hidden means its map is gone, so the press is ignored.
-        if (returning || Runtime.IsBusy || !source || !source.activeInHierarchy)
+        if (teleporting || Runtime.IsBusy || !source || !source.activeInHierarchy)
             return;
-        returning = true;
+        teleporting = true;
         MelonCoroutines.Start(LoadMap(source, mapName));
     }
 
@@ -120,15 +120,15 @@ internal static class AssetButtons
         finally
         {
             // Always cleared, even after an error, or every later button press would be ignored.
-            returning = false;
+            teleporting = false;
         }
     }
 
     private static void RequestGym(GameObject source)
     {
-        if (returning || Runtime.IsBusy || !source || !source.activeInHierarchy)
+        if (teleporting || Runtime.IsBusy || !source || !source.activeInHierarchy)
             return;
-        returning = true;
+        teleporting = true;
         MelonCoroutines.Start(ReturnGym(source));
     }
 
@@ -161,18 +161,11 @@ internal static class AssetButtons
             if (!valid || point == null)
                 throw new InvalidOperationException("Gym startup spawn point unavailable.");
 
-            Vector3 position = point.Position;
-            Quaternion rotation = point.Rotation;
-            var features = movement.ActiveFeatures;
             // Velocities are cleared before repositioning so the player does not keep falling
             // speed after arrival; physics is optional.
             if (physics)
                 physics.ClearAllVelocities(Il2CppRUMBLE.Players.Subsystems.PlayerPhysics.RigidbodyTarget.Both);
-            movement.RepositionWithFade(position, rotation,
-                0.25f, 0.1f,
-                true,
-                features,
-                true);
+            movement.RepositionWithFade(point.Position, point.Rotation, 0.25f, 0.1f, true, movement.ActiveFeatures, true);
             // The custom map is unloaded only after the move has been started, so the player lands
             // on the native Gym start.
             Runtime.Unload();
@@ -185,7 +178,7 @@ internal static class AssetButtons
         }
         finally
         {
-            returning = false;
+            teleporting = false;
         }
     }
 
