@@ -244,15 +244,15 @@ namespace GymMaps
                         }
                         if (entry.Tags.OnEnter.Count > 0)
                             stagedTriggers.Add(new TrackedPrimitive { Object = primitive, Tags = entry.Tags, LocalBounds = primitive.GetComponent<MeshFilter>().sharedMesh.bounds });
-                        Renderer genericRenderer = primitive.GetComponent<Renderer>();
+                        Renderer renderer = primitive.GetComponent<Renderer>();
                         // Invisible shapes skip material setup, so they add no material to the
                         // release list.
-                        if (entry.Has("invisible")) { genericRenderer.enabled = false; continue; }
+                        if (entry.Has("invisible")) { renderer.enabled = false; continue; }
                         // Shapes with equal colour values share one material, so a map with three
                         // colours creates three materials however many shapes it has.
                         string key = string.Join("|", entry.Color); Material material;
                         if (!materials.TryGetValue(key, out material)) { material = new Material(shader) { color = new Color(entry.Color[0], entry.Color[1], entry.Color[2]) }; materials.Add(key, material); stagedMaterials.Add(material); }
-                        genericRenderer.sharedMaterial = material;
+                        renderer.sharedMaterial = material;
                     }
                 }
                 catch (System.Exception ex) { failure = ex; }
