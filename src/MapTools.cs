@@ -101,11 +101,11 @@ internal static class MapTools
             if (!selected) selected = FindFloor();
             if (!selected)
             {
-                Runtime.TryCourseBounds(out var bounds); var p = LoadFeatures.PlayerBody();
-                var c = bounds.size != Vector3.zero ? bounds.center : p && p.PhysicsRigidbody ? p.PhysicsRigidbody.position : Vector3.zero;
+                Runtime.TryCourseBounds(out var bounds); var physics = LoadFeatures.PlayerBody();
+                var center = bounds.size != Vector3.zero ? bounds.center : physics && physics.PhysicsRigidbody ? physics.PhysicsRigidbody.position : Vector3.zero;
                 // A new floor sits 5 below the course bottom, or 10 below the player when there
                 // are no bounds.
-                float top = bounds.size != Vector3.zero ? bounds.min.y - 5f : c.y - 10f;
+                float top = bounds.size != Vector3.zero ? bounds.min.y - 5f : center.y - 10f;
                 CreateFloor(top);
                 Runtime.ReportTrigger($"Created kill floor below the course at Y={top:F2}."); return;
             }
