@@ -75,10 +75,10 @@ internal static class FireworkSound
 
     internal static void Clear()
     {
-        foreach (GameObject source in playing)
+        foreach (GameObject host in playing)
         {
-            if (source)
-                UnityEngine.Object.Destroy(source);
+            if (host)
+                UnityEngine.Object.Destroy(host);
         }
         playing.Clear();
     }
