@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace GymMaps;
 
@@ -18,17 +19,16 @@ public sealed class MapEntry
         // A tag matches either the full category or its one-letter short form, so "(d)" and
         // "(Death)" both count as death.
         string shortName = category.ToLowerInvariant() switch { "invisible" => "i", "wall" => "w", "environment" => "e", "visual" => "v", "death" => "d", _ => category };
-        foreach (System.Text.RegularExpressions.Match modifier in System.Text.RegularExpressions.Regex.Matches(Name, @"\(([^()]*)\)"))
+        foreach (Match modifier in Regex.Matches(Name, @"\(([^()]*)\)"))
             if (modifier.Groups[1].Value.Equals(category, StringComparison.OrdinalIgnoreCase) || modifier.Groups[1].Value.Equals(shortName, StringComparison.OrdinalIgnoreCase)) return true;
 
         // Templates are metadata. A path or filename containing a word such as
         // "Death" must not become a gameplay category unless explicitly tagged.
-        string withoutModifiers = System.Text.RegularExpressions.Regex.Replace(Name, @"\([^()]*\)", "");
+        string withoutModifiers = Regex.Replace(Name, @"\([^()]*\)", "");
         // Only the part before a dot event counts for categories, so template text after
         // ".OnTriggerEnter." cannot add one.
-        var eventMatch = System.Text.RegularExpressions.Regex.Match(withoutModifiers, @"\.On(?:TriggerEnter|MapLoad)\.", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        int eventIndex = eventMatch.Success ? eventMatch.Index : -1;
-        if (eventIndex >= 0) withoutModifiers = withoutModifiers[..eventIndex];
+        var eventMatch = Regex.Match(withoutModifiers, @"\.On(?:TriggerEnter|MapLoad)\.", RegexOptions.IgnoreCase);
+        if (eventMatch.Success) withoutModifiers = withoutModifiers[..eventMatch.Index];
         return withoutModifiers.IndexOf(category, StringComparison.OrdinalIgnoreCase) >= 0;
     }
 }
