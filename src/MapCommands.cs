@@ -76,10 +76,9 @@ public static class MapCommands
         Register("timer.stop", (c, args) => { timer.Stop(); Runtime.ReportTrigger($"Finish: {timer.Elapsed.TotalSeconds:F3}s"); });
         Register("timer.reset", (c, args) => { timer.Reset(); Runtime.ReportTrigger("Timer reset"); });
         Register("structure.summon.cube", (c, args) => LoadFeatures.SummonCube(c.Primitive));
-        // "disk" and "disc" both map to the same Disc resource. The value is copied into a local
-        // so that each lambda keeps its own resource name.
+        // "disk" and "disc" both map to the same Disc resource.
         foreach (var shape in new Dictionary<string, string> { ["wall"]="Wall", ["pillar"]="Pillar", ["ball"]="Ball", ["disk"]="Disc", ["disc"]="Disc" })
-        { var resource = shape.Value; Register("structure.summon." + shape.Key, (c, args) => LoadFeatures.Summon(c.Primitive, resource)); }
+            Register("structure.summon." + shape.Key, (c, args) => LoadFeatures.Summon(c.Primitive, shape.Value));
         Register("summon.asset.button.interface.teleport.gym", (c, args) => AssetButtons.SpawnGym(c.Primitive));
         Register("interface.respawn.start", (c, args) => RespawnPoint.Set(c.Primitive));
         Register("interface.killfloor.height", (c, args) => MapTools.SetKillFloorHeight(TriggerTags.Parse(c.PrimitiveName).Height!.Value));
